@@ -24,6 +24,7 @@ namespace EvnoFen
         /// count, so the level cap is Maximum Slots minus 3 (0 to 3 levels).
         /// </summary>
         public const int BaseSlotCount = 3;
+        internal const int VanillaInventorySlotLimit = BaseSlotCount;
         public const int MinimumConfigurablePrice = 25000;
         public const int MaximumConfigurablePrice = 30000;
         public const int PriceStep = 1000;
@@ -159,7 +160,7 @@ namespace EvnoFen
             {
                 MaximumSlots.SettingChanged -= OnMaximumSlotsChanged;
             }
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(PluginGuid);
             // Clears the static only if it still points here, so a newer instance is not wiped
             // out.
             if (Instance == this)
