@@ -57,6 +57,8 @@ public class HudTests
 
         Assert.Null(Host.Slot(4));
         Assert.Equal(-40f, X(1));
+        PlayerController.instance.playerAvatarScript = null;
+        Assert.Equal(3, InventorySlotController.GetLocalSlotCount());
     }
 
     [Fact]

@@ -42,6 +42,7 @@ public class PersistenceTests
         Host.SetLevel(GameHost.LocalPlayer.steamID, 1);
         Named("Item Uncovered");
         Assert.False(Host.Slot(5).IsOccupied());
+        Assert.Equal(0, Host.Logged("Rejected inventory slot"));
         Host.SetLevel(GameHost.LocalPlayer.steamID, 2);
         Named("Item Uncovered");
         Assert.False(Host.Slot(5).IsOccupied());
