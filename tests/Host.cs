@@ -39,6 +39,16 @@ static class Host
         Load();
     }
 
+    /// <summary>
+    /// Starts with a saved level for the local player, so the level applies when its avatar starts.
+    /// </summary>
+    internal static void StartAtLevel(int level, string config = null)
+    {
+        Build(config);
+        SetLevel(GameHost.LocalPlayer.steamID, level);
+        Load();
+    }
+
     internal static int Logged(string text) => ManualLogSource.Lines.Count(line => line.Contains(text));
 
     internal static void SetLevel(string steamId, int level) =>

@@ -13,9 +13,7 @@ public class HudTests
     [Fact]
     public void ASavedLevelOfTwoShowsFiveNumberedSlotsInACentredRow()
     {
-        Host.Build();
-        Host.SetLevel(GameHost.LocalPlayer.steamID, 2);
-        Host.Load();
+        Host.StartAtLevel(2);
 
         var spots = InventorySlotController.GetSpots(Inventory.instance);
         var children = (List<GameObject>)AccessTools.Field(typeof(InventoryUI), "allChildren").GetValue(InventoryUI.instance);
@@ -36,9 +34,7 @@ public class HudTests
     [Fact]
     public void MaximumSlotsCapsTheRowAlsoWhenChangedWhileRunning()
     {
-        Host.Build("[Upgrade]\nMaximum Slots = 5\n");
-        Host.SetLevel(GameHost.LocalPlayer.steamID, 3);
-        Host.Load();
+        Host.StartAtLevel(3, "[Upgrade]\nMaximum Slots = 5\n");
         Assert.NotNull(Host.Slot(5));
         Assert.Null(Host.Slot(6));
 

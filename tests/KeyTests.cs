@@ -7,13 +7,6 @@ namespace EvnoFen.Tests;
 
 public class KeyTests
 {
-    private static void StartAtLevel(int level)
-    {
-        Host.Build();
-        Host.SetLevel(GameHost.LocalPlayer.steamID, level);
-        Host.Load();
-    }
-
     private static ItemEquippable Hold(string name)
     {
         var item = Host.Item(name);
@@ -24,7 +17,7 @@ public class KeyTests
     [Fact]
     public void KeyFourEquipsTheHeldItemIntoTheFourthSlotAndUnequipsIt()
     {
-        StartAtLevel(1);
+        Host.StartAtLevel(1);
         var item = Hold("Item Gun");
 
         Host.Press(Keyboard.current.digit4Key);
@@ -37,7 +30,7 @@ public class KeyTests
     [Fact]
     public void KeysDoNothingPastTheSlotCountInTheArenaOrWithInputDisabled()
     {
-        StartAtLevel(2);
+        Host.StartAtLevel(2);
         Plugin.Instance.MaximumSlots.Value = 4;
         var item = Hold("Item Gun");
 
@@ -61,7 +54,7 @@ public class KeyTests
     [Fact]
     public void TheFreeSlotSearchCoversTheLocalSlotsAndSkipsPlaceholders()
     {
-        StartAtLevel(2);
+        Host.StartAtLevel(2);
         for (var spot = 0; spot < 3; spot++) Host.Equip("Item " + spot, spot);
         InventorySlotController.GetSpots(Inventory.instance)[3] = null;
 
@@ -74,7 +67,7 @@ public class KeyTests
     [Fact]
     public void AnExtraSlotRequestPassesOnlyWithinTheRequestersOwnCount()
     {
-        StartAtLevel(2);
+        Host.StartAtLevel(2);
         Host.SetLevel("2", 1);
         GameHost.AddPlayer("2", "Remote", 2);
 

@@ -16,17 +16,10 @@ public class PersistenceTests
         return item;
     }
 
-    private static void StartAtLevel(int level)
-    {
-        Host.Build();
-        Host.SetLevel(GameHost.LocalPlayer.steamID, level);
-        Host.Load();
-    }
-
     [Fact]
     public void AnItemInAnExtraSlotIsEquippedThereAgainInTheNextLevel()
     {
-        StartAtLevel(1);
+        Host.StartAtLevel(1);
         Object.Destroy(Host.Equip("Item Gun", 3).gameObject);
 
         var next = Named("Item Gun");
@@ -37,7 +30,7 @@ public class PersistenceTests
     [Fact]
     public void ForgottenOrUnrecordedSlotsAreNotRestored()
     {
-        StartAtLevel(2);
+        Host.StartAtLevel(2);
         Object.Destroy(Host.Equip("Item Uncovered", 4).gameObject);
         Host.SetLevel(GameHost.LocalPlayer.steamID, 1);
         Named("Item Uncovered");
