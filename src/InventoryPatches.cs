@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using HarmonyLib;
 using Photon.Pun;
-using UnityEngine;
 
 namespace EvnoFen;
 

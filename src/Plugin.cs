@@ -4,7 +4,6 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using REPOLib;
 using REPOLib.Modules;
 using UnityEngine;
 

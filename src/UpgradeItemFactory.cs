@@ -1,9 +1,6 @@
 using System.Collections;
-using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using HarmonyLib;
-using REPOLib;
 using REPOLib.Modules;
 using UnityEngine;
 using UnityEngine.Events;

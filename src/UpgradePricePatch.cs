@@ -1,5 +1,4 @@
 using HarmonyLib;
-using REPOLib;
 using UnityEngine;
 
 namespace EvnoFen
