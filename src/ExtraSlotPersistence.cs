@@ -31,7 +31,7 @@ static class ExtraSlotPersistence
             return;
         }
 
-        // The host owns this list.
+        // A slot beyond the player's own count is not recorded.
         if (spot >= InventorySlotController.GetSlotCount(_steamID)) return;
         // Per-player maps are created lazily and removed by Erase when their last slot goes, so a
         // present key always has at least one slot.

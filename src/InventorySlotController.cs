@@ -199,7 +199,6 @@ static class InventorySlotController
         float y = template == null || !clone.animateTheEntireObject ? local.y : template.showPosition.y;
         clone.transform.localPosition = new Vector3(desiredX, y, local.z);
 
-        Vector2 hideOffset;
         if (!clone.animateTheEntireObject && clone.textRectTransform != null && template != null)
         {
             var textLocal = clone.textRectTransform.localPosition;
@@ -207,7 +206,7 @@ static class InventorySlotController
                 template.showPosition.x, template.showPosition.y, textLocal.z);
         }
         // The clone hides by the same offset from its shown position as the template does.
-        hideOffset = template == null ? Vector2.zero : template.hidePosition - template.showPosition;
+        var hideOffset = template == null ? Vector2.zero : template.hidePosition - template.showPosition;
 
         // Uninitialized SemiUI positions are (0,0). Initialize the clone as a target
         // slot before it can compute a phantom scoot from the vanilla template.
@@ -275,11 +274,11 @@ static class InventorySlotController
         ShowTimerField?.SetValue(slot, 0.1f);
         PreviousHideTimerField?.SetValue(slot, 0f);
         PreviousShowTimerField?.SetValue(slot, 0.1f);
-        var localPosition = slot.showPosition;
+        var shownPosition = slot.showPosition;
         if (slot.animateTheEntireObject)
-            slot.transform.localPosition = new Vector3(localPosition.x, localPosition.y, slot.transform.localPosition.z);
+            slot.transform.localPosition = new Vector3(shownPosition.x, shownPosition.y, slot.transform.localPosition.z);
         else if (slot.textRectTransform != null)
-            slot.textRectTransform.localPosition = new Vector3(localPosition.x, localPosition.y, slot.textRectTransform.localPosition.z);
+            slot.textRectTransform.localPosition = new Vector3(shownPosition.x, shownPosition.y, slot.textRectTransform.localPosition.z);
     }
 
     private static void SetKeyLabel(Transform slotTransform, InventorySpot slot, int index)

@@ -20,10 +20,10 @@ namespace EvnoFen
 
         private void Awake()
         {
-            var unityUpgrade = GetComponent<ItemUpgrade>();
+            var itemUpgrade = GetComponent<ItemUpgrade>();
             _itemToggle = GetComponent<ItemToggle>();
             _repoLibUpgrade = GetComponent<REPOLibItemUpgrade>();
-            if (unityUpgrade == null || _itemToggle == null || _repoLibUpgrade == null ||
+            if (itemUpgrade == null || _itemToggle == null || _repoLibUpgrade == null ||
                 UpgradeIdField == null || TogglePlayerPhotonIdField == null)
             {
                 Plugin.Log.LogError("Spawned EvnoFen is missing its upgrade components.");
@@ -31,9 +31,9 @@ namespace EvnoFen
             }
 
             UpgradeIdField.SetValue(_repoLibUpgrade, Plugin.UpgradeId);
-            unityUpgrade.upgradeEvent ??= new UnityEvent();
-            unityUpgrade.upgradeEvent.RemoveAllListeners();
-            unityUpgrade.upgradeEvent.AddListener(ApplyUpgrade);
+            itemUpgrade.upgradeEvent ??= new UnityEvent();
+            itemUpgrade.upgradeEvent.RemoveAllListeners();
+            itemUpgrade.upgradeEvent.AddListener(ApplyUpgrade);
         }
 
         /// <summary>
@@ -49,18 +49,18 @@ namespace EvnoFen
             }
 
             // The toggle's stored Photon ID identifies the player who activated the box.
-            var targetPlayerID = (int)TogglePlayerPhotonIdField.GetValue(_itemToggle);
-            var targetPlayer = SemiFunc.PlayerAvatarGetFromPhotonID(targetPlayerID);
-            if (targetPlayer == null)
+            var activatorPhotonId = (int)TogglePlayerPhotonIdField.GetValue(_itemToggle);
+            var activator = SemiFunc.PlayerAvatarGetFromPhotonID(activatorPhotonId);
+            if (activator == null)
             {
                 Plugin.Log.LogError(
-                    $"Could not apply the shared EvnoFen: player photon ID {targetPlayerID} was not found.");
+                    $"Could not apply the shared EvnoFen: player photon ID {activatorPhotonId} was not found.");
                 return;
             }
             // In multiplayer only the activating player's own client grants levels; other clients
             // return so each player is granted once, not once per client.
             if (SemiFunc.IsMultiplayer() &&
-                (targetPlayer.photonView == null || !targetPlayer.photonView.IsMine))
+                (activator.photonView == null || !activator.photonView.IsMine))
             {
                 return;
             }
@@ -87,7 +87,7 @@ namespace EvnoFen
                 granted++;
             }
             Plugin.Log.LogInfo(
-                $"Shared EvnoFen activated by {SemiFunc.PlayerGetName(targetPlayer)}; " +
+                $"Shared EvnoFen activated by {SemiFunc.PlayerGetName(activator)}; " +
                 $"granted one level to {granted} current player(s), capped at {Plugin.EffectiveMaximumSlots} slots.");
         }
     }

@@ -49,12 +49,12 @@ namespace EvnoFen
                         texture.anisoLevel = material.mainTexture.anisoLevel;
                     }
                     // Never assign the embedded PNG to the source prefab's shared material in place.
-                    var textureInstance = new Material(material)
+                    var materialCopy = new Material(material)
                     {
                         name = $"{material.name} - EvnoFen"
                     };
-                    textureInstance.mainTexture = texture;
-                    materials[index] = textureInstance;
+                    materialCopy.mainTexture = texture;
+                    materials[index] = materialCopy;
                     changed = true;
                     replaced++;
                 }
