@@ -54,8 +54,6 @@ namespace BepInEx.Bootstrap
 {
     public sealed class PluginInfo
     {
-        public BepInPlugin Metadata { get; set; }
-        public BaseUnityPlugin Instance { get; set; }
     }
 
     public static class Chainloader
@@ -81,10 +79,9 @@ namespace BepInEx.Bootstrap
                 Log.LogError($"Could not load [{metadata.Name} {metadata.Version}] because it has missing dependencies: {string.Join(", ", missing)}");
                 return null;
             }
-            var info = PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata };
+            PluginInfos[metadata.GUID] = new PluginInfo();
             if (!_manager) _manager = new GameObject("BepInEx_Manager");
-            info.Instance = (BaseUnityPlugin)_manager.AddComponent(pluginType);
-            return info.Instance;
+            return (BaseUnityPlugin)_manager.AddComponent(pluginType);
         }
     }
 }

@@ -22,16 +22,14 @@ namespace REPOLib.Modules
         private readonly Action<PlayerAvatar, int> _startAction;
         private readonly Action<PlayerAvatar, int> _upgradeAction;
 
-        internal PlayerUpgrade(string upgradeId, Item item, Action<PlayerAvatar, int> startAction, Action<PlayerAvatar, int> upgradeAction)
+        internal PlayerUpgrade(string upgradeId, Action<PlayerAvatar, int> startAction, Action<PlayerAvatar, int> upgradeAction)
         {
             UpgradeId = upgradeId;
-            Item = item;
             _startAction = startAction;
             _upgradeAction = upgradeAction;
         }
 
         public string UpgradeId { get; }
-        public Item Item { get; }
 
         private Dictionary<string, int> Levels => StatsManager.instance.Table("playerUpgrade" + UpgradeId);
 
@@ -57,7 +55,7 @@ namespace REPOLib.Modules
         {
             if (Registered.ContainsKey(upgradeId)) return null;
             StatsManager.instance.Table("playerUpgrade" + upgradeId);
-            return Registered[upgradeId] = new PlayerUpgrade(upgradeId, item, startAction, upgradeAction);
+            return Registered[upgradeId] = new PlayerUpgrade(upgradeId, startAction, upgradeAction);
         }
 
         /// <summary>
