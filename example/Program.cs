@@ -24,7 +24,7 @@ if (box == null)
     Console.WriteLine("The upgrade box was never registered.");
     return 1;
 }
-Console.WriteLine($"Box price range: {box.value.valueMin * 4f:0}-{box.value.valueMax * 4f:0}");
+Console.WriteLine($"Box price range: {box.value.valueMin * EvnoFen.Plugin.VanillaShopValueMultiplier:0}-{box.value.valueMax * EvnoFen.Plugin.VanillaShopValueMultiplier:0}");
 
 for (var index = 0; index < boxes; index++)
 {
